@@ -58,7 +58,7 @@ namespace NORBETRA.Portation.Serialization
                 }
                 else
                 {
-                    Result.Fail("Failed to deserialize");
+                    return Result.Fail<ConfigurationPortation>("Failed to deserialize");
                 }
 
                 var pair2 = new ConfigurationPortationItem
