@@ -48,7 +48,7 @@ namespace NORBETRA.Portation.Example
             var imported = store.SemiColonSeparatedDeserialize(exportPath);
             Console.WriteLine($"SemiColonSeparatedDeserialize: {imported.IsSuccess}, {imported.Value?.ConfigurationPortationItems.Count} items");
 
-            store.Save(Path.Combine(folder, "data", "raw.bin"), new byte[] { 1, 2, 3 });
+            Console.WriteLine($"Save bytes: {store.Save(Path.Combine(folder, "data", "raw.bin"), new byte[] { 1, 2, 3 })}");
             Console.WriteLine($"Save text: {store.Save(Path.Combine(folder, "data", "note.txt"), new StringBuilder("saved by the example"))}");
 
             Console.WriteLine($"CompressFolder: {store.CompressFolder(Path.Combine(folder, "data.zip"), "secret", Path.Combine(folder, "data"))}");

@@ -303,7 +303,7 @@ namespace NORBETRA.Portation
 
                 foreach (var item in portation.ConfigurationPortationItems)
                 {
-                    // Item values are not escaped, so a value containing ';' or ':' will be split
+                    // Item values are not escaped, so a value containing ';' will be split
                     // differently when read back.
                     sb.AppendFormat("{0}:{1};", item.Id, item.Value);
                 }
@@ -312,9 +312,7 @@ namespace NORBETRA.Portation
                 {
                     using (var memoryStream = new MemoryStream())
                     {
-                        // ASCII encoding turns any non-ASCII character into '?' in the gzipped
-                        // output, while the plain branch uses UTF-8.
-                        using (var writer = new StreamWriter(memoryStream, Encoding.ASCII))
+                        using (var writer = new StreamWriter(memoryStream, Encoding.UTF8))
                         {
                             writer.Write(sb.ToString());
                             writer.Flush();
@@ -384,7 +382,7 @@ namespace NORBETRA.Portation
         {
             try
             {
-                var fsOut = new ZipOutputStream(File.Create(outPathname));
+                using var fsOut = new ZipOutputStream(File.Create(outPathname));
                 fsOut.SetLevel(3);
                 fsOut.Password = password;
 
@@ -442,17 +440,13 @@ namespace NORBETRA.Portation
             }
         }
 
-        /// <summary>
-        /// Errors are only logged; the caller gets no signal that the bytes were not written.
-        /// </summary>
-        public void Save(string filePath, byte[] fileBytes)
+        public bool Save(string filePath, byte[] fileBytes)
         {
             try
             {
                 string directoryName = Path.GetDirectoryName(filePath);
-                // A bare file name gives an empty directory name, which makes CreateDirectory
-                // throw and the save fail.
-                if (!Directory.Exists(directoryName))
+                // A bare file name gives an empty directory name, which is the current folder.
+                if (directoryName != "" && !Directory.Exists(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }
@@ -461,10 +455,13 @@ namespace NORBETRA.Portation
                 {
                     writer.Write(fileBytes, 0, fileBytes.Length);
                 }
+
+                return true;
             }
             catch (Exception e)
             {
                 Log.Error("Failed to save bytes", e);
+                return false;
             }
         }
 
@@ -473,7 +470,7 @@ namespace NORBETRA.Portation
             try
             {
                 string directoryName = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(directoryName))
+                if (directoryName != "" && !Directory.Exists(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }

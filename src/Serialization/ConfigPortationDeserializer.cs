@@ -46,7 +46,7 @@ namespace NORBETRA.Portation.Serialization
             // Items start at index 5, right after the five header fields.
             for (var i = 5; i < elements.Length - 1; i++)
             {
-                var pair = elements[i].Split(Separator);
+                var pair = elements[i].Split(Separator, 2);
                 string valueText = null;
                 if (int.TryParse(pair[0], out int id))
                 {

@@ -28,7 +28,7 @@ namespace NORBETRA.Portation.Tests
         private static ConfigurationPortation Portation()
         {
             var portation = new ConfigurationPortation { Version = "1.2", HwVersion = "hw3", Title = "Pump", FmType = "FM", SpecId = 7 };
-            portation.ConfigurationPortationItems.Add(new ConfigurationPortationItem { Id = 10, Value = "on" });
+            portation.ConfigurationPortationItems.Add(new ConfigurationPortationItem { Id = 10, Value = "12:30" });
             portation.ConfigurationPortationItems.Add(new ConfigurationPortationItem { Id = 4, Value = null });
             return portation;
         }
@@ -165,15 +165,17 @@ namespace NORBETRA.Portation.Tests
         public void SemiColonExport_RoundTrips(bool gzip)
         {
             var path = PathOf("export.cfg");
-            Assert.True(Store.SemiColonSeparated(Portation(), path, gzip).IsSuccess);
+            var exported = Portation();
+            exported.Title = "Pümpe";
+            Assert.True(Store.SemiColonSeparated(exported, path, gzip).IsSuccess);
 
             var imported = Store.SemiColonSeparatedDeserialize(path, gzip);
 
             Assert.True(imported.IsSuccess);
             var portation = imported.Value;
-            Assert.Equal(new[] { "1.2", "hw3", "Pump", "FM" }, new[] { portation.Version, portation.HwVersion, portation.Title, portation.FmType });
+            Assert.Equal(new[] { "1.2", "hw3", "Pümpe", "FM" }, new[] { portation.Version, portation.HwVersion, portation.Title, portation.FmType });
             Assert.Equal(7, portation.SpecId);
-            Assert.Equal(new[] { "10=on", "4=" }, portation.ConfigurationPortationItems.Select(i => i.Id + "=" + i.Value));
+            Assert.Equal(new[] { "10=12:30", "4=" }, portation.ConfigurationPortationItems.Select(i => i.Id + "=" + i.Value));
         }
 
         [Fact]
