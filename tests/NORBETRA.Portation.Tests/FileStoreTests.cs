@@ -152,7 +152,7 @@ namespace NORBETRA.Portation.Tests
             var bytesPath = PathOf(Path.Combine("new", "data.bin"));
             var textPath = PathOf(Path.Combine("other", "deep", "note.txt"));
 
-            Store.Save(bytesPath, new byte[] { 1, 2, 3 });
+            Assert.True(Store.Save(bytesPath, new byte[] { 1, 2, 3 }));
 
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(bytesPath));
             Assert.True(Store.Save(textPath, new StringBuilder("hello")));
