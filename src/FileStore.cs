@@ -24,7 +24,7 @@ namespace NORBETRA.Portation
 
         private static FileStore _instance;
         private static readonly object SyncObject = new object();
-        private static readonly string StatusesHtmlPath = "NORBETRA.Configurator.Resources.StatusesHtml.html";
+        private static readonly string StatusesHtmlResourceName = "NORBETRA.Configurator.Resources.StatusesHtml.html";
 
         public static FileStore Instance
         {
@@ -65,8 +65,8 @@ namespace NORBETRA.Portation
         {
             try
             {
-                var serializerSettings = new XmlSerializer(typeof(T));
-                var settingsData = (T)serializerSettings.Deserialize(stream);
+                var serializer = new XmlSerializer(typeof(T));
+                var settingsData = (T)serializer.Deserialize(stream);
                 return Result.Ok(settingsData);
             }
             catch (Exception e)
@@ -190,7 +190,7 @@ namespace NORBETRA.Portation
                 // GetCallingAssembly means the template is looked up in the assembly that called
                 // this method, so a call from any assembly not embedding that resource takes the
                 // null branch.
-                using (var stream = System.Reflection.Assembly.GetCallingAssembly().GetManifestResourceStream(StatusesHtmlPath))
+                using (var stream = System.Reflection.Assembly.GetCallingAssembly().GetManifestResourceStream(StatusesHtmlResourceName))
                 {
                     if (stream == null)
                     {
@@ -382,19 +382,19 @@ namespace NORBETRA.Portation
         {
             try
             {
-                using var fsOut = new ZipOutputStream(File.Create(outPathname));
-                fsOut.SetLevel(3);
-                fsOut.Password = password;
+                using var zipStream = new ZipOutputStream(File.Create(outPathname));
+                zipStream.SetLevel(3);
+                zipStream.Password = password;
 
                 // Offset strips the folder prefix and its separator so entry names are relative;
                 // e.g. "C:\\cfg" (6 chars) gives offset 7, turning "C:\\cfg\\a.xml" into "a.xml".
                 int folderOffset = folderName.Length + (folderName.EndsWith("\\") ? 0 : 1);
 
-                CompressFolder(folderName, fsOut, folderOffset);
+                CompressFolder(folderName, zipStream, folderOffset);
 
                 // Makes Close also close the underlying file stream opened by File.Create.
-                fsOut.IsStreamOwner = true;
-                fsOut.Close();
+                zipStream.IsStreamOwner = true;
+                zipStream.Close();
 
                 return true;
             }
@@ -426,9 +426,9 @@ namespace NORBETRA.Portation
                 zipStream.PutNextEntry(newEntry);
                 var buffer = new byte[4096];
 
-                using (FileStream streamReader = File.OpenRead(filename))
+                using (FileStream fileStream = File.OpenRead(filename))
                 {
-                    StreamUtils.Copy(streamReader, zipStream, buffer);
+                    StreamUtils.Copy(fileStream, zipStream, buffer);
                 }
 
                 zipStream.CloseEntry();

@@ -28,7 +28,7 @@ namespace NORBETRA.Portation.Serialization
             // Text ends with ';', so the last element is empty and the item loop stops one before
             // it.
             var elements = reader.ReadToEnd().Split(';');
-            var store = new ConfigurationPortation
+            var portation = new ConfigurationPortation
             {
                 Version = elements[0].Split(Separator)[1].Replace("_", ":"),
                 HwVersion = elements[1].Split(Separator)[1].Replace("_", ":"),
@@ -37,10 +37,10 @@ namespace NORBETRA.Portation.Serialization
             };
 
             // SpecId defaults to 1 when the fifth field is not a parseable "SpecId:" entry.
-            store.SpecId = 1;
+            portation.SpecId = 1;
             if (elements[4].StartsWith("specid", StringComparison.OrdinalIgnoreCase) && int.TryParse(elements[4].Split(Separator)[1].Replace("_", ":"), out int specid))
             {
-                store.SpecId = specid;
+                portation.SpecId = specid;
             }
 
             // Items start at index 5, right after the five header fields.
@@ -61,15 +61,15 @@ namespace NORBETRA.Portation.Serialization
                     return Result.Fail<ConfigurationPortation>("Failed to deserialize");
                 }
 
-                var pair2 = new ConfigurationPortationItem
+                var item = new ConfigurationPortationItem
                 {
                     Id = id,
                     Value = valueText
                 };
-                store.ConfigurationPortationItems.Add(pair2);
+                portation.ConfigurationPortationItems.Add(item);
             }
 
-            return Result.Ok(store);
+            return Result.Ok(portation);
         }
     }
 }
