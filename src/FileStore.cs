@@ -57,8 +57,7 @@ namespace NORBETRA.Portation
         public T XmlDeserializeUnsafe<T>(Stream stream)
         {
             var serializer = new XmlSerializer(typeof(T));
-            var settingsData = (T)serializer.Deserialize(stream);
-            return settingsData;
+            return (T)serializer.Deserialize(stream);
         }
 
         public Result<T> XmlDeserialize<T>(Stream stream)
@@ -66,8 +65,7 @@ namespace NORBETRA.Portation
             try
             {
                 var serializer = new XmlSerializer(typeof(T));
-                var settingsData = (T)serializer.Deserialize(stream);
-                return Result.Ok(settingsData);
+                return Result.Ok((T)serializer.Deserialize(stream));
             }
             catch (Exception e)
             {
@@ -249,7 +247,6 @@ namespace NORBETRA.Portation
                 {
                     memoryStream.Seek(0, SeekOrigin.Begin);
                     memoryStream.CopyTo(compressionStream);
-                    return;
                 }
             }
         }
@@ -354,15 +351,13 @@ namespace NORBETRA.Portation
                 if (gzip)
                 {
                     var data = Decompress(settingsFilePath);
-                    var deserialized = deserializer.Deserialize(data);
-                    return deserialized;
+                    return deserializer.Deserialize(data);
                 }
                 else
                 {
                     using (StreamReader reader = new StreamReader(settingsFilePath))
                     {
-                        var deserialized = deserializer.Deserialize(reader);
-                        return deserialized;
+                        return deserializer.Deserialize(reader);
                     }
                 }
             }
